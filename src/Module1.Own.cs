@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 internal partial class Module1
@@ -25,6 +26,51 @@ internal partial class Module1
     // The cache of IsVaultAddInLoaded: whether it has found the add-in, and the result.
     internal static bool bbb;
     internal static bool bbd;
+
+    internal static PostRawDllMain postRawDllMain;
+
+    [ModuleInitializer]
+    internal unsafe static void StartModule()
+    {
+        ResetUninitializeFlag();
+        ResetUnloadFlag();
+        ResetNativeInitFlag();
+        ResetPerAppDomainProgress();
+        ResetVtablesProgress();
+        ResetDefaultDomainProgress();
+        ResetNativeProgress();
+        b.LanguageSupport languageSupport;
+        InitializeModule(&languageSupport);
+    }
+
+    // The module's native initializers, which the startup runs once.
+    internal unsafe static void RunNativeInitializers()
+    {
+        ResetGuidRd();
+        ResetGuidRb();
+        ResetGuidQz();
+        ResetGuidQx();
+        ResetGuidQv();
+        ResetGuidQt();
+        ResetGuidUy();
+        ResetGuidUw();
+        ResetGuidVy();
+        ResetGuidVw();
+        ResetGuidWe();
+        ResetGuidWc();
+        ResetGuidWk();
+        ResetGuidWi();
+        ResetGuidXk();
+        ResetGuidXi();
+        ResetGuidYd();
+        ResetGuidYb();
+        fixed (PostRawDllMain* module = &postRawDllMain)
+        {
+            InitPostRawDllMain(module);
+        }
+
+        RegisterExitHandler();
+    }
 
     internal unsafe static int cmg(Application* pInvApp)
     {
@@ -68,11 +114,6 @@ internal partial class Module1
     }
 
     internal unsafe static void cqp(Application* pInvApp)
-    {
-        throw new NotImplementedException();
-    }
-
-    internal static void chx()
     {
         throw new NotImplementedException();
     }

@@ -1110,7 +1110,7 @@ internal partial class Module1
 
     internal unsafe static void RegisterExitHandler()
     {
-        _atexit_m(&chx);
+        _atexit_m(&ShutdownRawDllMain);
     }
 
     internal unsafe static void ReportAssemblyLoad(std.ln* assmName, [MarshalAs(UnmanagedType.U1)] bool result)

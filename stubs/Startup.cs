@@ -1,8 +1,10 @@
 // Stand-in for the C++/CLI runtime's module startup and unload: the load exceptions, the
 // uninitializer that runs at process exit, and the startup that runs the module's initializers.
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace b
 {
@@ -38,9 +40,37 @@ namespace b
     {
         internal static readonly ModuleUninitializer _ModuleUninitializer = new ModuleUninitializer();
 
+        private readonly Stack<EventHandler> handlers = new Stack<EventHandler>();
+
+        private ModuleUninitializer()
+        {
+            AppDomain.CurrentDomain.ProcessExit += RunHandlers;
+        }
+
         internal void AddHandler(EventHandler handler)
         {
-            throw new NotImplementedException();
+            lock (handlers)
+            {
+                handlers.Push(handler);
+            }
+        }
+
+        private void RunHandlers(object sender, EventArgs e)
+        {
+            // Newest first, each once.
+            while (true)
+            {
+                EventHandler handler;
+                lock (handlers)
+                {
+                    if (!handlers.TryPop(out handler))
+                    {
+                        return;
+                    }
+                }
+
+                handler(sender, e);
+            }
         }
     }
 
@@ -83,28 +113,80 @@ internal partial class Module1
 
     internal unsafe static void coc(qp* self, string value)
     {
-        throw new NotImplementedException();
+        GCHandle handle = (GCHandle)(*(IntPtr*)self);
+        handle.Target = value;
     }
 
+    // The module has no per-process initializers.
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool cna()
     {
-        throw new NotImplementedException();
+        return false;
     }
 
+    // It has native ones.
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool cnb()
     {
-        throw new NotImplementedException();
+        return true;
     }
 
-    internal static void cne()
+    // Runs in the default domain, which is the only one.
+    internal unsafe static void cne()
     {
-        throw new NotImplementedException();
+        KeepAliveCallback(null);
     }
 
-    internal static void cnv()
+    internal unsafe static void cnv()
     {
-        throw new NotImplementedException();
+        if (bed)
+        {
+            ExitCallback(null);
+        }
+    }
+
+    internal unsafe static void InitializeModule(b.LanguageSupport* self)
+    {
+        *(IntPtr*)self = (IntPtr)GCHandle.Alloc(null);
+        try
+        {
+            coc((qp*)self, "The C++ module failed to load.\n");
+            Interlocked.Increment(ref bea);
+            bed = true;
+            if (NeedsNativeInitialization())
+            {
+                beg = b.Progress.Started;
+                InitializeDefaultAppDomain(self);
+                beg = b.Progress.Finished;
+            }
+
+            if (__scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
+            {
+                coc((qp*)self, "The C++ module failed to load during native initialization.\n");
+                bdw = b.Progress.Started;
+                __scrt_current_native_startup_state = __scrt_native_startup_state.initializing;
+                RunNativeInitializers();
+                __scrt_current_native_startup_state = __scrt_native_startup_state.initialized;
+                bef = true;
+                bec = true;
+                bdw = b.Progress.Finished;
+            }
+
+            bdu = b.Progress.Finished;
+            bdz = true;
+            bee = b.Progress.Finished;
+            bdx = true;
+            Interlocked.Exchange(ref beb, 1);
+            InitializeUninitializer(self);
+        }
+        catch (Exception e)
+        {
+            Cleanup(self, e);
+            ThrowModuleLoadException((string)((GCHandle)(*(IntPtr*)self)).Target, e);
+        }
+        finally
+        {
+            ((GCHandle)(*(IntPtr*)self)).Free();
+        }
     }
 }
