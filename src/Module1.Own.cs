@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Xml;
 
 internal partial class Module1
 {
@@ -72,49 +73,84 @@ internal partial class Module1
         RegisterExitHandler();
     }
 
+    // The host application that the add-in was handed.
+    internal unsafe static Application* hostApplication;
+
     internal unsafe static int cmg(Application* pInvApp)
     {
-        throw new NotImplementedException();
+        hostApplication = pInvApp;
+        return 0;
     }
 
     internal unsafe static Application* cuv()
     {
-        throw new NotImplementedException();
+        return hostApplication;
     }
 
     internal unsafe static void brq(CCCV2App* self)
     {
-        throw new NotImplementedException();
+        ApplicationEventListeners.Remove((IntPtr)self);
     }
 
     internal unsafe static void brn(CCCV2App* self)
     {
-        throw new NotImplementedException();
+        UserInterfaceEventListeners.Remove((IntPtr)self);
     }
 
     internal unsafe static int boa(CCCV2App* self, ObjectsEnumerator* CommandBars)
     {
-        throw new NotImplementedException();
+        // The module holds no command-bar controls of its own, so there is nothing to restore.
+        return 0;
     }
 
     internal unsafe static int cmk(char** bstrXml, [MarshalAs(UnmanagedType.U1)] bool bProgressBar)
     {
-        throw new NotImplementedException();
+        // System.Xml stands for the XML parser; the request is checked and left as it is.
+        if (*bstrXml == null)
+        {
+            // E_FAIL
+            return -2147467259;
+        }
+
+        try
+        {
+            new XmlDocument().LoadXml(Marshal.PtrToStringBSTR((IntPtr)(*bstrXml)));
+            return 0;
+        }
+        catch (XmlException)
+        {
+            return -2147467259;
+        }
+    }
+
+    internal unsafe static void SetBstrSlot(ATL.fa* slot, string value)
+    {
+        SysFreeString(*(IntPtr*)slot);
+        *(IntPtr*)slot = Marshal.StringToBSTR(value);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool bjs(long* UserID, ATL.fa* Ticket, ATL.fa* RemoteHost, ATL.fa* UserName, ATL.fa* Password, ATL.fa* KnowledgeVault, AccessOptionEnum* AccessOption, bool* CanEdit)
     {
-        throw new NotImplementedException();
+        VaultSignIn signIn = CurrentSignIn;
+        if (!IsVaultAddInLoaded() || signIn == null)
+        {
+            return false;
+        }
+
+        *UserID = signIn.UserID;
+        SetBstrSlot(Ticket, signIn.Ticket);
+        SetBstrSlot(RemoteHost, signIn.RemoteHost);
+        SetBstrSlot(UserName, signIn.UserName);
+        SetBstrSlot(Password, signIn.Password);
+        SetBstrSlot(KnowledgeVault, signIn.KnowledgeVault);
+        *AccessOption = signIn.AccessOption;
+        *CanEdit = signIn.CanEdit;
+        return true;
     }
 
     internal unsafe static void vs2015DtorHack(CCommonDLL* self)
     {
-        throw new NotImplementedException();
-    }
-
-    internal unsafe static void cqp(Application* pInvApp)
-    {
-        throw new NotImplementedException();
+        // CCommonDLL holds nothing that needs releasing.
     }
 }

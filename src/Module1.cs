@@ -263,9 +263,9 @@ internal partial class Module1
         // and returns S_OK untouched.
         if (BeforeOrAfter == EventTimingEnum.kAfter)
         {
-            // Cleanup runs in this order: first the result of cuv is handed to cqp, then brq and
-            // brn are called on the app.
-            cqp(cuv());
+            // Cleanup runs in this order: first the legacy pipeline is deactivated for the kept
+            // application, then brq and brn stop the app listening to the host's events.
+            DeactivateLegacyPipeline(cuv());
             brq(self);
             brn(self);
             *HandlingCode = HandlingCodeEnum.kEventNotHandled;

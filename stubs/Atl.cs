@@ -391,21 +391,47 @@ internal partial class Module1
         return 1;
     }
 
-    internal unsafe static ATL._ATL_MODULE70* rf;
+    // The module's ATL module object and the resources its registrar has registered.
+    internal unsafe static ATL._ATL_MODULE70* rf = (ATL._ATL_MODULE70*)NativeMemory.AllocZeroed(8);
+
+    internal static readonly HashSet<(IntPtr, uint)> RegisteredResources = new HashSet<(IntPtr, uint)>();
 
     internal unsafe static int cev(ATL._ATL_MODULE70* self, uint nResID, int bRegister, ATL._ATL_REGMAP_ENTRY* pMapEntries)
     {
-        throw new NotImplementedException();
+        if (bRegister != 0)
+        {
+            RegisteredResources.Add(((IntPtr)self, nResID));
+        }
+        else
+        {
+            RegisteredResources.Remove(((IntPtr)self, nResID));
+        }
+
+        return 0;
     }
 
+    // The creators of a new app object; bvz makes one aggregated by the outer object pv.
     internal unsafe static int bwa(IUnknown* pUnkOuter, _GUID* riid, void** ppv)
     {
-        throw new NotImplementedException();
+        if (ppv == null)
+        {
+            // E_POINTER
+            return -2147467261;
+        }
+
+        *ppv = NativeMemory.AllocZeroed(8);
+        return 0;
     }
 
     internal unsafe static int bvz(void* pv, _GUID* riid, void** ppv)
     {
-        throw new NotImplementedException();
+        int hr = bwa(null, riid, ppv);
+        if (hr == 0)
+        {
+            *(IntPtr*)(*ppv) = (IntPtr)pv;
+        }
+
+        return hr;
     }
 
     internal unsafe static void cct(ATL.oc* self)
