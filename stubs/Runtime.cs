@@ -123,7 +123,7 @@ internal partial class Module1
     // No DllMain call is in progress.
     internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
 
-    internal static readonly List<IntPtr> ExitList = new List<IntPtr>();
+    internal static readonly Stack<IntPtr> ExitList = new Stack<IntPtr>();
 
     internal unsafe static void* malloc(ulong size)
     {
@@ -189,7 +189,7 @@ internal partial class Module1
     {
         lock (ExitList)
         {
-            ExitList.Add((IntPtr)function);
+            ExitList.Push((IntPtr)function);
         }
 
         return 0;
@@ -203,13 +203,10 @@ internal partial class Module1
             IntPtr function;
             lock (ExitList)
             {
-                if (ExitList.Count == 0)
+                if (!ExitList.TryPop(out function))
                 {
                     return;
                 }
-
-                function = ExitList[ExitList.Count - 1];
-                ExitList.RemoveAt(ExitList.Count - 1);
             }
 
             ((delegate*<void>)function)();
