@@ -243,7 +243,7 @@ internal partial class Module1
 
     internal unsafe static int ProcessXml(CCCV2App* self, char** bstrXml, [MarshalAs(UnmanagedType.U1)] bool bProgressBar)
     {
-        return cmk(bstrXml, true);
+        return cmk(bstrXml, bProgressBar);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
