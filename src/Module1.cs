@@ -228,7 +228,7 @@ internal partial class Module1
 
     internal unsafe static int HandleCommandBars(CCCV2App* self, ObjectsEnumerator* CommandBars, NameValueMap* Context)
     {
-        return boa(self, CommandBars);
+        return RestoreCommandBars(self, CommandBars);
     }
 
     internal unsafe static int OnDocumentEvent(CCCV2App* self, Document* DocumentObject, EventTimingEnum BeforeOrAfter, NameValueMap* Context, HandlingCodeEnum* HandlingCode)
@@ -243,13 +243,13 @@ internal partial class Module1
 
     internal unsafe static int ProcessXml(CCCV2App* self, char** bstrXml, [MarshalAs(UnmanagedType.U1)] bool bProgressBar)
     {
-        return cmk(bstrXml, bProgressBar);
+        return ParseXmlRequest(bstrXml, bProgressBar);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool GetLoginInfo(CCCV2App* self, long* UserID, ATL.fa* Ticket, ATL.fa* RemoteHost, ATL.fa* UserName, ATL.fa* Password, ATL.fa* KnowledgeVault, AccessOptionEnum* AccessOption, bool* CanEdit)
     {
-        return bjs(UserID, Ticket, RemoteHost, UserName, Password, KnowledgeVault, AccessOption, CanEdit);
+        return ReadLoginInfo(UserID, Ticket, RemoteHost, UserName, Password, KnowledgeVault, AccessOption, CanEdit);
     }
 
     internal unsafe static void DestroyXmlNodeArray(XMLNodeArray* self)
@@ -264,10 +264,10 @@ internal partial class Module1
         if (BeforeOrAfter == EventTimingEnum.kAfter)
         {
             // Cleanup runs in this order: first the legacy pipeline is deactivated for the kept
-            // application, then brq and brn stop the app listening to the host's events.
-            DeactivateLegacyPipeline(cuv());
-            brq(self);
-            brn(self);
+            // application, then the app stops listening to the host's events.
+            DeactivateLegacyPipeline(GetHostApplication());
+            StopApplicationEvents(self);
+            StopUserInterfaceEvents(self);
             *HandlingCode = HandlingCodeEnum.kEventNotHandled;
         }
 
@@ -1122,13 +1122,13 @@ internal partial class Module1
     {
         // The result is cached only once the add-in has been found. A negative result is not
         // cached, so a later call scans again, because the assembly may be loaded after this one.
-        if (bbb)
+        if (vaultAddInCached)
         {
-            return bbd;
+            return vaultAddInLoaded;
         }
 
         // Reset on every uncached call, so it reflects only the current scan.
-        bbd = false;
+        vaultAddInLoaded = false;
         Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
         string addInName = "Connectivity.InventorAddin.EdmAddin";
         foreach (Assembly loaded in assemblies)
@@ -1137,13 +1137,13 @@ internal partial class Module1
             // culture suffix still matches.
             if (loaded != null && !string.IsNullOrEmpty(loaded.FullName) && loaded.FullName.IndexOf(addInName, StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                bbd = true;
-                bbb = true;
+                vaultAddInLoaded = true;
+                vaultAddInCached = true;
                 break;
             }
         }
 
-        return bbd;
+        return vaultAddInLoaded;
     }
 
     [SecuritySafeCritical]
@@ -1223,7 +1223,7 @@ internal partial class Module1
 
     internal unsafe static int InitializeApp(Application* pInvApp)
     {
-        return cmg(pInvApp);
+        return SetHostApplication(pInvApp);
     }
 
     internal static int RunTransferCommand()
@@ -1266,7 +1266,7 @@ internal partial class Module1
 
     internal unsafe static int ReinitializeApp(Application* pInvApp)
     {
-        return cmg(pInvApp);
+        return SetHostApplication(pInvApp);
     }
 
     /// <summary>

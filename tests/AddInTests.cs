@@ -14,7 +14,7 @@ public unsafe class AddInTests
         CCCV2App* app = (CCCV2App*)Module1.@new(8);
         Application* application = (Application*)0x1000;
         Assert.Equal(0, Module1.InitializeApp(application));
-        Assert.True(Module1.cuv() == application);
+        Assert.True(Module1.GetHostApplication() == application);
         Module1.ApplicationEventListeners.Add((IntPtr)app);
         Module1.UserInterfaceEventListeners.Add((IntPtr)app);
         int deactivations = InvAppWrapper.DeActivateCalls;

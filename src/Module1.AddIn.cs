@@ -25,8 +25,8 @@ internal partial class Module1
     internal static _GUID yb;
 
     // The cache of IsVaultAddInLoaded: whether it has found the add-in, and the result.
-    internal static bool bbb;
-    internal static bool bbd;
+    internal static bool vaultAddInCached;
+    internal static bool vaultAddInLoaded;
 
     internal static PostRawDllMain postRawDllMain;
 
@@ -76,34 +76,34 @@ internal partial class Module1
     // The host application that the add-in was handed.
     internal unsafe static Application* hostApplication;
 
-    internal unsafe static int cmg(Application* pInvApp)
+    internal unsafe static int SetHostApplication(Application* pInvApp)
     {
         hostApplication = pInvApp;
         return 0;
     }
 
-    internal unsafe static Application* cuv()
+    internal unsafe static Application* GetHostApplication()
     {
         return hostApplication;
     }
 
-    internal unsafe static void brq(CCCV2App* self)
+    internal unsafe static void StopApplicationEvents(CCCV2App* self)
     {
         ApplicationEventListeners.Remove((IntPtr)self);
     }
 
-    internal unsafe static void brn(CCCV2App* self)
+    internal unsafe static void StopUserInterfaceEvents(CCCV2App* self)
     {
         UserInterfaceEventListeners.Remove((IntPtr)self);
     }
 
-    internal unsafe static int boa(CCCV2App* self, ObjectsEnumerator* CommandBars)
+    internal unsafe static int RestoreCommandBars(CCCV2App* self, ObjectsEnumerator* CommandBars)
     {
         // The module holds no command-bar controls of its own, so there is nothing to restore.
         return 0;
     }
 
-    internal unsafe static int cmk(char** bstrXml, [MarshalAs(UnmanagedType.U1)] bool bProgressBar)
+    internal unsafe static int ParseXmlRequest(char** bstrXml, [MarshalAs(UnmanagedType.U1)] bool bProgressBar)
     {
         // System.Xml stands for the XML parser; the request is checked and left as it is.
         if (*bstrXml == null)
@@ -130,7 +130,7 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool bjs(long* UserID, ATL.fa* Ticket, ATL.fa* RemoteHost, ATL.fa* UserName, ATL.fa* Password, ATL.fa* KnowledgeVault, AccessOptionEnum* AccessOption, bool* CanEdit)
+    internal unsafe static bool ReadLoginInfo(long* UserID, ATL.fa* Ticket, ATL.fa* RemoteHost, ATL.fa* UserName, ATL.fa* Password, ATL.fa* KnowledgeVault, AccessOptionEnum* AccessOption, bool* CanEdit)
     {
         VaultSignIn signIn = CurrentSignIn;
         if (!IsVaultAddInLoaded() || signIn == null)
