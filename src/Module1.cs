@@ -105,7 +105,7 @@ internal partial class Module1
             return null;
         }
 
-        return bhv(hInstance, resource, id);
+        return AtlGetStringResourceImage(hInstance, resource, id);
     }
 
     internal unsafe static ATL.CComBSTR* InitComBstr(ATL.CComBSTR* self)
@@ -218,7 +218,7 @@ internal partial class Module1
 
     internal unsafe static void DestroyIp(std.ip* self)
     {
-        bvi((std.lm*)self);
+        FreeStorage((std.lm*)self);
     }
 
     internal unsafe static int HandleEnvironments(CCCV2App* self, ObjectsEnumerator* Environments, NameValueMap* Context)
@@ -254,7 +254,7 @@ internal partial class Module1
 
     internal unsafe static void DestroyXmlNodeArray(XMLNodeArray* self)
     {
-        bwj((std.ll*)self);
+        FreeStorage((std.ll*)self);
     }
 
     internal unsafe static int HandleShutdownEvent(CCCV2App* self, EventTimingEnum BeforeOrAfter, NameValueMap* Context, HandlingCodeEnum* HandlingCode)
@@ -392,7 +392,7 @@ internal partial class Module1
 
     internal unsafe static void DestroyLu(std.lu* self)
     {
-        bxf(self);
+        FreeStorage(self);
     }
 
     internal unsafe static std.ih* InitListIterator(std.ih* self, std.lr* _Pnode, std.ls* _Plist)
@@ -410,8 +410,8 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Each list node is 40 bytes. Counts above ulong.MaxValue / 40 go to caj before the multiply;
-    /// checked arithmetic also catches any overflow.
+    /// Each list node is 40 bytes. Counts above ulong.MaxValue / 40 raise the bad array length
+    /// error before the multiply; checked arithmetic also catches any overflow.
     /// </summary>
     internal unsafe static std.lr* AllocateListNodes(std.lv* self, ulong _Count)
     {
@@ -419,14 +419,14 @@ internal partial class Module1
         {
             if (_Count > ulong.MaxValue / 40uL)
             {
-                caj();
+                _Throw_bad_array_new_length();
             }
 
             ulong byteCount = _Count * 40uL;
             // A zero byte count gives null. Blocks under 4096 bytes come from plain new; larger
-            // ones go through cak. Example: 100 nodes are 4000 bytes and use new, while 103 nodes
-            // are 4120 bytes and use cak.
-            void* memory = ((byteCount < 4096) ? ((byteCount == 0uL) ? null : @new(byteCount)) : cak(byteCount));
+            // ones go through the large-block allocator. Example: 100 nodes are 4000 bytes and use
+            // new, while 103 nodes are 4120 bytes and use the large-block allocator.
+            void* memory = ((byteCount < 4096) ? ((byteCount == 0uL) ? null : @new(byteCount)) : _Allocate_manually_vector_aligned(byteCount));
             return (std.lr*)memory;
         }
     }
@@ -442,7 +442,7 @@ internal partial class Module1
 
     internal unsafe static void DestroyMj(std.mj* self)
     {
-        bzd((std.mi*)self);
+        FreeStorage((std.mi*)self);
     }
 
     internal unsafe static uint GetDefaultTimeout(CWinApp* self)
@@ -469,7 +469,7 @@ internal partial class Module1
     internal unsafe static int InitCriticalSection(ATL.CComCriticalSection* self)
     {
         int hr = 0;
-        if (cqg((_RTL_CRITICAL_SECTION*)self, 0u, 0u) == 0)
+        if (InitializeCriticalSectionEx((_RTL_CRITICAL_SECTION*)self, 0u, 0u) == 0)
         {
             uint lastError = GetLastError();
             // Turns a Win32 error into an HRESULT. Zero, and values that already have the high bit
@@ -674,7 +674,7 @@ internal partial class Module1
 
     internal unsafe static void ReleaseOe(ATL.oe* self)
     {
-        cov(*(IntPtr*)self);
+        CoTaskMemFree(*(IntPtr*)self);
         *(IntPtr*)self = IntPtr.Zero;
     }
 
@@ -982,14 +982,14 @@ internal partial class Module1
         checked
         {
             // A count above long.MaxValue would overflow when doubled to UTF-16 bytes, so it goes
-            // to caj first.
+            // to the bad array length error first.
             if (_Count > 9223372036854775807L)
             {
-                caj();
+                _Throw_bad_array_new_length();
             }
 
             ulong byteCount = _Count * 2;
-            void* memory = ((byteCount < 4096) ? ((byteCount == 0L) ? null : @new(byteCount)) : cak(byteCount));
+            void* memory = ((byteCount < 4096) ? ((byteCount == 0L) ? null : @new(byteCount)) : _Allocate_manually_vector_aligned(byteCount));
             return (char*)memory;
         }
     }
@@ -1212,11 +1212,11 @@ internal partial class Module1
             // the byte count from overflowing.
             if (_Count > 1152921504606846975L)
             {
-                caj();
+                _Throw_bad_array_new_length();
             }
 
             ulong byteCount = _Count * 16;
-            void* memory = ((byteCount < 4096) ? ((byteCount == 0L) ? null : @new(byteCount)) : cak(byteCount));
+            void* memory = ((byteCount < 4096) ? ((byteCount == 0L) ? null : @new(byteCount)) : _Allocate_manually_vector_aligned(byteCount));
             return (XMLNode*)memory;
         }
     }

@@ -152,37 +152,37 @@ internal partial class Module1
     }
 
     // The allocator for large blocks.
-    internal unsafe static void* cak(ulong size)
+    internal unsafe static void* _Allocate_manually_vector_aligned(ulong size)
     {
         return NativeMemory.Alloc((nuint)size);
     }
 
     // The bad array length error.
-    internal static void caj()
+    internal static void _Throw_bad_array_new_length()
     {
         throw new OverflowException("The array length is too large.");
     }
 
     // The container destructors: each frees the storage its first pointer holds.
-    internal unsafe static void bwj(std.ll* self)
+    internal unsafe static void FreeStorage(std.ll* self)
     {
         NativeMemory.Free(*(void**)self);
         *(IntPtr*)self = IntPtr.Zero;
     }
 
-    internal unsafe static void bvi(std.lm* self)
+    internal unsafe static void FreeStorage(std.lm* self)
     {
-        bwj((std.ll*)self);
+        FreeStorage((std.ll*)self);
     }
 
-    internal unsafe static void bxf(std.lu* self)
+    internal unsafe static void FreeStorage(std.lu* self)
     {
-        bwj((std.ll*)self);
+        FreeStorage((std.ll*)self);
     }
 
-    internal unsafe static void bzd(std.mi* self)
+    internal unsafe static void FreeStorage(std.mi* self)
     {
-        bwj((std.ll*)self);
+        FreeStorage((std.ll*)self);
     }
 
     internal unsafe static int _atexit_m(delegate*<void> function)

@@ -83,7 +83,7 @@ internal partial class Module1
         return (HRSRC__*)block;
     }
 
-    internal unsafe static ATL.ATLSTRINGRESOURCEIMAGE* bhv(HINSTANCE__* hInstance, HRSRC__* hResource, uint id)
+    internal unsafe static ATL.ATLSTRINGRESOURCEIMAGE* AtlGetStringResourceImage(HINSTANCE__* hInstance, HRSRC__* hResource, uint id)
     {
         // A string block holds 16 entries, each a ushort length and then that many UTF-16 units.
         byte* entry = (byte*)hResource + 4;
@@ -170,8 +170,7 @@ internal partial class Module1
         return (void*)Marshal.ReAllocCoTaskMem((IntPtr)pv, (int)cb);
     }
 
-    // CoTaskMemFree.
-    internal static void cov(IntPtr pv)
+    internal static void CoTaskMemFree(IntPtr pv)
     {
         Marshal.FreeCoTaskMem(pv);
     }
@@ -181,8 +180,7 @@ internal partial class Module1
         return (uint)Marshal.GetLastPInvokeError();
     }
 
-    // InitializeCriticalSectionEx.
-    internal unsafe static int cqg(_RTL_CRITICAL_SECTION* lpCriticalSection, uint dwSpinCount, uint Flags)
+    internal unsafe static int InitializeCriticalSectionEx(_RTL_CRITICAL_SECTION* lpCriticalSection, uint dwSpinCount, uint Flags)
     {
         NativeMemory.Clear(lpCriticalSection, 40);
         return 1;
