@@ -10,7 +10,7 @@ using TransferUtility;
 
 unsafe
 {
-    Console.WriteLine($"UpdateRegistry(1): {Module1.UpdateRegistry(1)}, resource 102 registered: {Module1.RegisteredResources.Contains(((IntPtr)Module1.rf, 102u))}");
+    Console.WriteLine($"UpdateRegistry(1): {Module1.UpdateRegistry(1)}, resource 102 registered: {Module1.RegisteredResources.Contains(((IntPtr)Module1._AtlModule, 102u))}");
     void* created;
     Console.WriteLine($"QueryInterfaceOrCreate: {Module1.QueryInterfaceOrCreate(null, null, &created)}");
     CCCV2App* app = (CCCV2App*)created;
@@ -45,5 +45,5 @@ unsafe
             + $"listening: {Module1.ApplicationEventListeners.Contains((IntPtr)app)}/{Module1.UserInterfaceEventListeners.Contains((IntPtr)app)}");
     }
 
-    Console.WriteLine($"UpdateRegistry(0): {Module1.UpdateRegistry(0)}, resource 102 registered: {Module1.RegisteredResources.Contains(((IntPtr)Module1.rf, 102u))}");
+    Console.WriteLine($"UpdateRegistry(0): {Module1.UpdateRegistry(0)}, resource 102 registered: {Module1.RegisteredResources.Contains(((IntPtr)Module1._AtlModule, 102u))}");
 }

@@ -213,7 +213,7 @@ internal partial class Module1
 
     internal unsafe static int UpdateRegistry(int bRegister)
     {
-        return cev(rf, 102u, bRegister, null);
+        return UpdateRegistryFromResourceS(_AtlModule, 102u, bRegister, null);
     }
 
     internal unsafe static void DestroyIp(std.ip* self)
@@ -360,15 +360,15 @@ internal partial class Module1
     internal unsafe static int QueryInterfaceOrCreate(void* pv, _GUID* riid, void** ppv)
     {
         int hr;
-        // With no outer object, bwa is called with a null IUnknown; otherwise the query goes to
-        // bvz on pv.
+        // With no outer object, CreateInstance is called with a null IUnknown; otherwise the query
+        // goes to CreateAggregatedInstance on pv.
         if (pv == null)
         {
-            hr = bwa((IUnknown*)null, riid, (void**)ppv);
+            hr = CreateInstance((IUnknown*)null, riid, (void**)ppv);
         }
         else
         {
-            hr = bvz(pv, riid, (void**)ppv);
+            hr = CreateAggregatedInstance(pv, riid, (void**)ppv);
         }
 
         return hr;
@@ -567,7 +567,7 @@ internal partial class Module1
     internal unsafe static COleVariant* InitOleVariant(COleVariant* self, char* lpszSrc)
     {
         *(short*)self = 0;
-        crl(self, lpszSrc);
+        SetOleVariantString(self, lpszSrc);
         return self;
     }
 
@@ -584,7 +584,7 @@ internal partial class Module1
             {
                 if (memory != null)
                 {
-                    data = cbu(memory, null, false);
+                    data = InitBstrData(memory, null, false);
                     constructed = true;
                 }
                 else
@@ -595,8 +595,8 @@ internal partial class Module1
             }
             finally
             {
-                // The finally block frees the raw memory only if cbu threw before construction
-                // finished.
+                // The finally block frees the raw memory only if InitBstrData threw before
+                // construction finished.
                 if (!constructed)
                 {
                     delete(memory);
@@ -642,7 +642,7 @@ internal partial class Module1
         void* data = *(void**)self;
         if (data != null)
         {
-            cck(data);
+            ReleaseBstrData(data);
             *(IntPtr*)self = IntPtr.Zero;
         }
     }
@@ -669,7 +669,7 @@ internal partial class Module1
 
     internal unsafe static void DestroyOc(ATL.oc* self)
     {
-        cct(self);
+        ReleaseInterface(self);
     }
 
     internal unsafe static void ReleaseOe(ATL.oe* self)
@@ -950,7 +950,7 @@ internal partial class Module1
     internal unsafe static ou* InitDomNodePtr(ou* self, IDispatch* p)
     {
         *(IntPtr*)self = IntPtr.Zero;
-        int hr = cgu(self, p);
+        int hr = QueryDomNodeInterface(self, p);
         // E_NOINTERFACE is allowed, leaving a null pointer; any other failure is raised.
         if (hr < 0 && hr != -2147467262)
         {
@@ -1007,7 +1007,7 @@ internal partial class Module1
         {
             if (memory != null)
             {
-                data = cbu(memory, self, s);
+                data = InitBstrData(memory, self, s);
                 constructed = true;
             }
             else
@@ -1025,7 +1025,7 @@ internal partial class Module1
         }
 
         // The new value is built from self and s before the old data is released, because the old
-        // data is still needed as input to cbu.
+        // data is still needed as input to InitBstrData.
         if (data == null)
         {
             _com_issue_error(-2147024882);
@@ -1034,7 +1034,7 @@ internal partial class Module1
         void* oldData = *(void**)self;
         if (oldData != null)
         {
-            cck(oldData);
+            ReleaseBstrData(oldData);
             *(IntPtr*)self = IntPtr.Zero;
         }
 
@@ -1050,7 +1050,7 @@ internal partial class Module1
         _bstr_t.Data_t* data;
         if (oldData != null)
         {
-            cck(oldData);
+            ReleaseBstrData(oldData);
             *(IntPtr*)self = IntPtr.Zero;
         }
 
@@ -1060,7 +1060,7 @@ internal partial class Module1
         {
             if (memory != null)
             {
-                data = cbu(memory, s, false);
+                data = InitBstrData(memory, s, false);
                 constructed = true;
             }
             else

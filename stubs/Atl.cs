@@ -317,7 +317,7 @@ internal partial class Module1
         throw new COMException("COM error 0x" + hr.ToString("X8") + ".", hr);
     }
 
-    internal unsafe static _bstr_t.Data_t* cbu(_bstr_t.Data_t* self, char* s, [MarshalAs(UnmanagedType.U1)] bool fCopy)
+    internal unsafe static _bstr_t.Data_t* InitBstrData(_bstr_t.Data_t* self, char* s, [MarshalAs(UnmanagedType.U1)] bool fCopy)
     {
         *(IntPtr*)self = (IntPtr)((fCopy && s != null) ? SysAllocStringByteLen((sbyte*)s, SysStringByteLen(s)) : s);
         *(IntPtr*)((byte*)self + 8) = IntPtr.Zero;
@@ -325,7 +325,7 @@ internal partial class Module1
         return self;
     }
 
-    internal unsafe static _bstr_t.Data_t* cbu(_bstr_t.Data_t* self, _bstr_t* s1, _bstr_t* s2)
+    internal unsafe static _bstr_t.Data_t* InitBstrData(_bstr_t.Data_t* self, _bstr_t* s1, _bstr_t* s2)
     {
         char* first = (s1 == null || *(void**)s1 == null) ? null : **(char***)s1;
         char* second = (s2 == null || *(void**)s2 == null) ? null : **(char***)s2;
@@ -334,10 +334,10 @@ internal partial class Module1
         byte* joined = (byte*)SysAllocStringByteLen(null, firstLength + secondLength);
         memmove(joined, first, firstLength);
         memmove(joined + firstLength, second, secondLength);
-        return cbu(self, (char*)joined, false);
+        return InitBstrData(self, (char*)joined, false);
     }
 
-    internal unsafe static void cck(void* data)
+    internal unsafe static void ReleaseBstrData(void* data)
     {
         uint* refCount = (uint*)((byte*)data + 16);
         if (--*refCount == 0)
@@ -348,7 +348,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static int cgu(ou* self, IDispatch* p)
+    internal unsafe static int QueryDomNodeInterface(ou* self, IDispatch* p)
     {
         // Every object the parser hands out is a node, so any object is taken as it is.
         if (p == null)
@@ -371,7 +371,7 @@ internal partial class Module1
         throw new COMException("OLE error 0x" + sc.ToString("X8") + ".", sc);
     }
 
-    internal unsafe static void crl(COleVariant* self, char* lpszSrc)
+    internal unsafe static void SetOleVariantString(COleVariant* self, char* lpszSrc)
     {
         VariantClear((tagVARIANT*)self);
         *(ushort*)self = 8;
@@ -392,11 +392,11 @@ internal partial class Module1
     }
 
     // The module's ATL module object and the resources its registrar has registered.
-    internal unsafe static ATL._ATL_MODULE70* rf = (ATL._ATL_MODULE70*)NativeMemory.AllocZeroed(8);
+    internal unsafe static ATL._ATL_MODULE70* _AtlModule = (ATL._ATL_MODULE70*)NativeMemory.AllocZeroed(8);
 
     internal static readonly HashSet<(IntPtr, uint)> RegisteredResources = new HashSet<(IntPtr, uint)>();
 
-    internal unsafe static int cev(ATL._ATL_MODULE70* self, uint nResID, int bRegister, ATL._ATL_REGMAP_ENTRY* pMapEntries)
+    internal unsafe static int UpdateRegistryFromResourceS(ATL._ATL_MODULE70* self, uint nResID, int bRegister, ATL._ATL_REGMAP_ENTRY* pMapEntries)
     {
         if (bRegister != 0)
         {
@@ -410,8 +410,9 @@ internal partial class Module1
         return 0;
     }
 
-    // The creators of a new app object; bvz makes one aggregated by the outer object pv.
-    internal unsafe static int bwa(IUnknown* pUnkOuter, _GUID* riid, void** ppv)
+    // The creators of a new app object; CreateAggregatedInstance makes one aggregated by the
+    // outer object pv.
+    internal unsafe static int CreateInstance(IUnknown* pUnkOuter, _GUID* riid, void** ppv)
     {
         if (ppv == null)
         {
@@ -423,9 +424,9 @@ internal partial class Module1
         return 0;
     }
 
-    internal unsafe static int bvz(void* pv, _GUID* riid, void** ppv)
+    internal unsafe static int CreateAggregatedInstance(void* pv, _GUID* riid, void** ppv)
     {
-        int hr = bwa(null, riid, ppv);
+        int hr = CreateInstance(null, riid, ppv);
         if (hr == 0)
         {
             *(IntPtr*)(*ppv) = (IntPtr)pv;
@@ -434,7 +435,7 @@ internal partial class Module1
         return hr;
     }
 
-    internal unsafe static void cct(ATL.oc* self)
+    internal unsafe static void ReleaseInterface(ATL.oc* self)
     {
         *(IntPtr*)self = IntPtr.Zero;
     }

@@ -97,8 +97,8 @@ public unsafe class AddInTests
     public void UpdateRegistryRegistersAndRemovesTheResource()
     {
         Assert.Equal(0, Module1.UpdateRegistry(1));
-        Assert.Contains(((IntPtr)Module1.rf, 102u), Module1.RegisteredResources);
+        Assert.Contains(((IntPtr)Module1._AtlModule, 102u), Module1.RegisteredResources);
         Assert.Equal(0, Module1.UpdateRegistry(0));
-        Assert.DoesNotContain(((IntPtr)Module1.rf, 102u), Module1.RegisteredResources);
+        Assert.DoesNotContain(((IntPtr)Module1._AtlModule, 102u), Module1.RegisteredResources);
     }
 }
