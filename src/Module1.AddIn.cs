@@ -33,14 +33,14 @@ internal partial class Module1
     [ModuleInitializer]
     internal unsafe static void StartModule()
     {
-        ResetUninitializeFlag();
+        ResetInitializedFlag();
         ResetUnloadFlag();
-        ResetNativeInitFlag();
+        ResetDefaultDomainFlag();
         ResetPerAppDomainProgress();
         ResetVtablesProgress();
         ResetDefaultDomainProgress();
         ResetNativeProgress();
-        b.LanguageSupport languageSupport;
+        CrtImplementationDetails.LanguageSupport languageSupport;
         InitializeModule(&languageSupport);
     }
 

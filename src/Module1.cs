@@ -1286,22 +1286,22 @@ internal partial class Module1
 
     internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
     {
-        throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+        throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage)
     {
-        throw new b.ModuleLoadException(errorMessage);
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage, Exception innerException)
     {
-        throw new b.ModuleLoadException(errorMessage, innerException);
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage, innerException);
     }
 
     internal static void RegisterModuleUninitializer(EventHandler handler)
     {
-        b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+        CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1332,68 +1332,68 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsNativeInitialization()
     {
-        // Native initialization is needed if the per-domain part (cna) has not run, or if the
-        // process-wide part (cnb) has not run and native startup has never begun.
-        return (cna() && !bdz) || (cnb() && !bef && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
+        // Native initialization is needed if the module has per-process initializers that have not
+        // run, or native ones that have not run while native startup has never begun.
+        return (HasPerProcessInitializers() && !InitializedPerProcess) || (HasNativeInitializers() && !InitializedNative && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsModuleInitialized()
     {
-        return bdx;
+        return InitializedPerAppDomain;
     }
 
-    internal static void ResetUninitializeFlag()
+    internal static void ResetInitializedFlag()
     {
-        beb = 0;
+        Initialized = 0;
     }
 
     internal static void ResetUnloadFlag()
     {
-        bds = 0;
+        Uninitialized = 0;
     }
 
-    internal static void ResetNativeInitFlag()
+    internal static void ResetDefaultDomainFlag()
     {
-        bed = false;
+        IsDefaultDomain = false;
     }
 
     internal static void ResetPerAppDomainProgress()
     {
-        bee = b.Progress.NotStarted;
+        PerAppDomainProgress = CrtImplementationDetails.Progress.NotStarted;
     }
 
     internal static void ResetVtablesProgress()
     {
-        bdu = b.Progress.NotStarted;
+        VtablesProgress = CrtImplementationDetails.Progress.NotStarted;
     }
 
     internal static void ResetDefaultDomainProgress()
     {
-        beg = b.Progress.NotStarted;
+        DefaultDomainProgress = CrtImplementationDetails.Progress.NotStarted;
     }
 
     internal static void ResetNativeProgress()
     {
-        bdw = b.Progress.NotStarted;
+        NativeProgress = CrtImplementationDetails.Progress.NotStarted;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static void InitializeDefaultAppDomain(b.LanguageSupport* self)
+    internal unsafe static void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* self)
     {
         // Sets the message that is reported if the step below fails to initialize the default
         // appdomain.
-        coc((qp*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        cne();
+        SetStringHandle((qp*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        KeepAliveInDefaultDomain();
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static void InitializeUninitializer(b.LanguageSupport* self)
+    internal unsafe static void InitializeUninitializer(CrtImplementationDetails.LanguageSupport* self)
     {
         // Sets the load-failure message for this step, then registers OnDomainUnload so exit
         // callbacks run when the domain unloads.
-        coc((qp*)self, "The C++ module failed to load during registration for the unload events.\n");
+        SetStringHandle((qp*)self, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(OnDomainUnload);
     }
 
@@ -1406,20 +1406,20 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static int ExitCallback(void* cookie)
     {
-        // The managed exit callback runs first; after it the module is marked as no longer needing
-        // the per-domain state bdz.
+        // The managed exit callback runs first; after it the per-process initialization is marked
+        // as undone.
         _exit_callback();
-        bdz = false;
-        // _cexit runs only when bec is set, and the native startup state returns to uninitialized,
-        // so a later load runs native init again.
-        if (bec)
+        InitializedPerProcess = false;
+        // _cexit runs only when this module did the native initialization, and the native startup
+        // state returns to uninitialized, so a later load runs native init again.
+        if (InitializedNativeFromModule)
         {
             _cexit();
             __scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-            bec = false;
+            InitializedNativeFromModule = false;
         }
 
-        bef = false;
+        InitializedNative = false;
         return 0;
     }
 
@@ -1428,17 +1428,18 @@ internal partial class Module1
     [PrePrepareMethod]
     internal static void OnDomainUnload(object sender, EventArgs e)
     {
-        // Runs the exit work at most once per module: beb must be set, and the exchange on bds
-        // lets only the first caller through even when several unload events race.
-        if (beb != 0 && Interlocked.Exchange(ref bds, 1) == 0)
+        // Runs the exit work at most once per module: Initialized must be set, and the exchange on
+        // Uninitialized lets only the first caller through even when several unload events race.
+        if (Initialized != 0 && Interlocked.Exchange(ref Uninitialized, 1) == 0)
         {
             // The decrement happens before the app exit callback, so the count is settled even if
-            // that callback throws; only the caller that brings bea to zero goes on to cnv.
-            bool lastReference = Interlocked.Decrement(ref bea) == 0;
+            // that callback throws; only the caller that brings DomainCount to zero goes on to
+            // ExitInDefaultDomain.
+            bool lastReference = Interlocked.Decrement(ref DomainCount) == 0;
             RunAppExitCallback();
             if (lastReference)
             {
-                cnv();
+                ExitInDefaultDomain();
             }
         }
     }
@@ -1446,17 +1447,17 @@ internal partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static void Cleanup(b.LanguageSupport* self, Exception innerException)
+    internal unsafe static void Cleanup(CrtImplementationDetails.LanguageSupport* self, Exception innerException)
     {
         try
         {
             // Same order as on domain unload: decrement first, then run the exit callback, and
-            // only the last reference calls cnv.
-            bool lastReference = Interlocked.Decrement(ref bea) == 0;
+            // only the last reference calls ExitInDefaultDomain.
+            bool lastReference = Interlocked.Decrement(ref DomainCount) == 0;
             RunAppExitCallback();
             if (lastReference)
             {
-                cnv();
+                ExitInDefaultDomain();
             }
         }
         catch (Exception nestedException)

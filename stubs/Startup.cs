@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 
-namespace b
+namespace CrtImplementationDetails
 {
     internal enum Progress
     {
@@ -98,20 +98,20 @@ internal struct qp
 
 internal partial class Module1
 {
-    internal static int bea;
-    internal static int beb;
-    internal static int bds;
-    internal static bool bed;
-    internal static bool bdz;
-    internal static bool bef;
-    internal static bool bec;
-    internal static bool bdx;
-    internal static b.Progress bdu;
-    internal static b.Progress bdw;
-    internal static b.Progress beg;
-    internal static b.Progress bee;
+    internal static int DomainCount;
+    internal static int Initialized;
+    internal static int Uninitialized;
+    internal static bool IsDefaultDomain;
+    internal static bool InitializedPerProcess;
+    internal static bool InitializedNative;
+    internal static bool InitializedNativeFromModule;
+    internal static bool InitializedPerAppDomain;
+    internal static CrtImplementationDetails.Progress VtablesProgress;
+    internal static CrtImplementationDetails.Progress NativeProgress;
+    internal static CrtImplementationDetails.Progress DefaultDomainProgress;
+    internal static CrtImplementationDetails.Progress PerAppDomainProgress;
 
-    internal unsafe static void coc(qp* self, string value)
+    internal unsafe static void SetStringHandle(qp* self, string value)
     {
         GCHandle handle = (GCHandle)(*(IntPtr*)self);
         handle.Target = value;
@@ -119,64 +119,64 @@ internal partial class Module1
 
     // The module has no per-process initializers.
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool cna()
+    internal static bool HasPerProcessInitializers()
     {
         return false;
     }
 
     // It has native ones.
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool cnb()
+    internal static bool HasNativeInitializers()
     {
         return true;
     }
 
     // Runs in the default domain, which is the only one.
-    internal unsafe static void cne()
+    internal unsafe static void KeepAliveInDefaultDomain()
     {
         KeepAliveCallback(null);
     }
 
-    internal unsafe static void cnv()
+    internal unsafe static void ExitInDefaultDomain()
     {
-        if (bed)
+        if (IsDefaultDomain)
         {
             ExitCallback(null);
         }
     }
 
-    internal unsafe static void InitializeModule(b.LanguageSupport* self)
+    internal unsafe static void InitializeModule(CrtImplementationDetails.LanguageSupport* self)
     {
         *(IntPtr*)self = (IntPtr)GCHandle.Alloc(null);
         try
         {
-            coc((qp*)self, "The C++ module failed to load.\n");
-            Interlocked.Increment(ref bea);
-            bed = true;
+            SetStringHandle((qp*)self, "The C++ module failed to load.\n");
+            Interlocked.Increment(ref DomainCount);
+            IsDefaultDomain = true;
             if (NeedsNativeInitialization())
             {
-                beg = b.Progress.Started;
+                DefaultDomainProgress = CrtImplementationDetails.Progress.Started;
                 InitializeDefaultAppDomain(self);
-                beg = b.Progress.Finished;
+                DefaultDomainProgress = CrtImplementationDetails.Progress.Finished;
             }
 
             if (__scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
             {
-                coc((qp*)self, "The C++ module failed to load during native initialization.\n");
-                bdw = b.Progress.Started;
+                SetStringHandle((qp*)self, "The C++ module failed to load during native initialization.\n");
+                NativeProgress = CrtImplementationDetails.Progress.Started;
                 __scrt_current_native_startup_state = __scrt_native_startup_state.initializing;
                 RunNativeInitializers();
                 __scrt_current_native_startup_state = __scrt_native_startup_state.initialized;
-                bef = true;
-                bec = true;
-                bdw = b.Progress.Finished;
+                InitializedNative = true;
+                InitializedNativeFromModule = true;
+                NativeProgress = CrtImplementationDetails.Progress.Finished;
             }
 
-            bdu = b.Progress.Finished;
-            bdz = true;
-            bee = b.Progress.Finished;
-            bdx = true;
-            Interlocked.Exchange(ref beb, 1);
+            VtablesProgress = CrtImplementationDetails.Progress.Finished;
+            InitializedPerProcess = true;
+            PerAppDomainProgress = CrtImplementationDetails.Progress.Finished;
+            InitializedPerAppDomain = true;
+            Interlocked.Exchange(ref Initialized, 1);
             InitializeUninitializer(self);
         }
         catch (Exception e)

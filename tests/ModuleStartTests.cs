@@ -24,15 +24,15 @@ public unsafe class ModuleStartTests
         Module1.OnDomainUnload(null, EventArgs.Empty);
         Assert.False(Module1.ModuleAttached);
         Assert.Equal(__scrt_native_startup_state.uninitialized, Module1.__scrt_current_native_startup_state);
-        Assert.False(Module1.bef);
-        Assert.Equal(0, Module1.bea);
+        Assert.False(Module1.InitializedNative);
+        Assert.Equal(0, Module1.DomainCount);
         Module1.OnDomainUnload(null, EventArgs.Empty);
-        Assert.Equal(0, Module1.bea);
+        Assert.Equal(0, Module1.DomainCount);
 
         // A later load runs the native initializers again.
         Module1.StartModule();
         Assert.True(Module1.ModuleAttached);
-        Assert.Equal(1, Module1.bea);
+        Assert.Equal(1, Module1.DomainCount);
     }
 
     [Fact]
@@ -40,11 +40,11 @@ public unsafe class ModuleStartTests
     {
         Exception first = new Exception("load failed");
         Module1._atexit_m(&ThrowFromExitList);
-        var error = Assert.Throws<b.ModuleLoadExceptionHandlerException>(() => Module1.Cleanup(null, first));
+        var error = Assert.Throws<CrtImplementationDetails.ModuleLoadExceptionHandlerException>(() => Module1.Cleanup(null, first));
         Assert.Same(first, error.InnerException);
         Assert.IsType<InvalidOperationException>(error.NestedException);
         Module1.StartModule();
-        Assert.Equal(1, Module1.bea);
+        Assert.Equal(1, Module1.DomainCount);
         Assert.True(Module1.ModuleAttached);
     }
 
