@@ -278,7 +278,7 @@ internal partial class Module1
     {
     }
 
-    internal unsafe static MSXML2.IXMLDOMDocument* GetXmlDocument(kq* self)
+    internal unsafe static MSXML2.IXMLDOMDocument* GetXmlDocument(MSXML2.IXMLDOMDocumentPtr* self)
     {
         // A null interface pointer raises E_POINTER and never returns null to the caller.
         long pointer = *(long*)self;
@@ -395,9 +395,9 @@ internal partial class Module1
         FreeStorage(self);
     }
 
-    internal unsafe static std.ih* InitListIterator(std.ih* self, std.lr* _Pnode, std.ls* _Plist)
+    internal unsafe static std._List_iterator* InitListIterator(std._List_iterator* self, std._List_node* _Pnode, std._List_val* _Plist)
     {
-        *(std.lr**)self = _Pnode;
+        *(std._List_node**)self = _Pnode;
         return self;
     }
 
@@ -413,7 +413,7 @@ internal partial class Module1
     /// Each list node is 40 bytes. Counts above ulong.MaxValue / 40 raise the bad array length
     /// error before the multiply; checked arithmetic also catches any overflow.
     /// </summary>
-    internal unsafe static std.lr* AllocateListNodes(std.lv* self, ulong _Count)
+    internal unsafe static std._List_node* AllocateListNodes(std.lv* self, ulong _Count)
     {
         checked
         {
@@ -427,7 +427,7 @@ internal partial class Module1
             // ones go through the large-block allocator. Example: 100 nodes are 4000 bytes and use
             // new, while 103 nodes are 4120 bytes and use the large-block allocator.
             void* memory = ((byteCount < 4096) ? ((byteCount == 0uL) ? null : @new(byteCount)) : _Allocate_manually_vector_aligned(byteCount));
-            return (std.lr*)memory;
+            return (std._List_node*)memory;
         }
     }
 
@@ -845,7 +845,7 @@ internal partial class Module1
         return *(int*)self;
     }
 
-    internal unsafe static Documents* GetDocuments(oy* self)
+    internal unsafe static Documents* GetDocuments(DocumentsPtr* self)
     {
         long pointer = *(long*)self;
         if (pointer != 0)
@@ -899,7 +899,7 @@ internal partial class Module1
         return *(ATL.pr**)self;
     }
 
-    internal unsafe static ContentQueryObject* GetContentQuery(ps* self)
+    internal unsafe static ContentQueryObject* GetContentQuery(ContentQueryObjectPtr* self)
     {
         long pointer = *(long*)self;
         if (pointer != 0)
@@ -911,7 +911,7 @@ internal partial class Module1
         return null;
     }
 
-    internal unsafe static FileLocations* GetFileLocations(pt* self)
+    internal unsafe static FileLocations* GetFileLocations(FileLocationsPtr* self)
     {
         long pointer = *(long*)self;
         if (pointer != 0)
@@ -923,7 +923,7 @@ internal partial class Module1
         return null;
     }
 
-    internal unsafe static IXMLDOMDocument* GetDomDocument(ov* self)
+    internal unsafe static IXMLDOMDocument* GetDomDocument(IXMLDOMDocumentPtr* self)
     {
         long pointer = *(long*)self;
         if (pointer != 0)
@@ -935,7 +935,7 @@ internal partial class Module1
         return null;
     }
 
-    internal unsafe static IXMLDOMNode* GetDomNode(ou* self)
+    internal unsafe static IXMLDOMNode* GetDomNode(IXMLDOMNodePtr* self)
     {
         long pointer = *(long*)self;
         if (pointer != 0)
@@ -947,7 +947,7 @@ internal partial class Module1
         return null;
     }
 
-    internal unsafe static ou* InitDomNodePtr(ou* self, IDispatch* p)
+    internal unsafe static IXMLDOMNodePtr* InitDomNodePtr(IXMLDOMNodePtr* self, IDispatch* p)
     {
         *(IntPtr*)self = IntPtr.Zero;
         int hr = QueryDomNodeInterface(self, p);
@@ -1147,7 +1147,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static EventSink GetEventSink(qc* self)
+    internal unsafe static EventSink GetEventSink(EventSinkHandle* self)
     {
         // The slot holds a GCHandle as an IntPtr. This handle is created by AllocEventSinkHandle
         // with a null target and has to be freed exactly once.
@@ -1157,7 +1157,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static qc* SetEventSink(qc* self, EventSink t)
+    internal unsafe static EventSinkHandle* SetEventSink(EventSinkHandle* self, EventSink t)
     {
         GCHandle handle = (GCHandle)(IntPtr)(*(IntPtr*)self);
         handle.Target = t;
@@ -1166,7 +1166,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeEventSinkHandle(qc* self)
+    internal unsafe static void FreeEventSinkHandle(EventSinkHandle* self)
     {
         GCHandle handle = (GCHandle)(IntPtr)(*(IntPtr*)self);
         handle.Free();
@@ -1175,7 +1175,7 @@ internal partial class Module1
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal unsafe static qc* AllocEventSinkHandle(qc* self)
+    internal unsafe static EventSinkHandle* AllocEventSinkHandle(EventSinkHandle* self)
     {
         *(IntPtr*)self = (IntPtr)GCHandle.Alloc(null);
         return self;
@@ -1188,7 +1188,7 @@ internal partial class Module1
         {
             // The handle sits at the start of Impl, so it is freed before the Impl memory is
             // deleted.
-            FreeEventSinkHandle((qc*)impl);
+            FreeEventSinkHandle((EventSinkHandle*)impl);
             delete(impl);
         }
     }
@@ -1383,7 +1383,7 @@ internal partial class Module1
     {
         // Sets the message that is reported if the step below fails to initialize the default
         // appdomain.
-        SetStringHandle((qp*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetStringHandle((StringHandle*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         KeepAliveInDefaultDomain();
     }
 
@@ -1393,7 +1393,7 @@ internal partial class Module1
     {
         // Sets the load-failure message for this step, then registers OnDomainUnload so exit
         // callbacks run when the domain unloads.
-        SetStringHandle((qp*)self, "The C++ module failed to load during registration for the unload events.\n");
+        SetStringHandle((StringHandle*)self, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(OnDomainUnload);
     }
 

@@ -49,7 +49,7 @@ namespace CCClient
     [NativeCppClass]
     internal struct EdmSecurityWrapper
     {
-        // A qc (the event sink handle) at 0.
+        // The event sink handle at 0.
         [StructLayout(LayoutKind.Sequential, Size = 8)]
         [NativeCppClass]
         internal struct Impl

@@ -231,39 +231,42 @@ internal struct _bstr_t
 }
 
 // Smart interface pointers.
+namespace MSXML2
+{
+    [StructLayout(LayoutKind.Sequential, Size = 8)]
+    [NativeCppClass]
+    internal struct IXMLDOMDocumentPtr
+    {
+    }
+}
+
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-internal struct kq
+internal struct DocumentsPtr
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-internal struct oy
+internal struct ContentQueryObjectPtr
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-internal struct ps
+internal struct FileLocationsPtr
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-internal struct pt
+internal struct IXMLDOMDocumentPtr
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-internal struct ov
-{
-}
-
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-internal struct ou
+internal struct IXMLDOMNodePtr
 {
 }
 
@@ -348,7 +351,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static int QueryDomNodeInterface(ou* self, IDispatch* p)
+    internal unsafe static int QueryDomNodeInterface(IXMLDOMNodePtr* self, IDispatch* p)
     {
         // Every object the parser hands out is a node, so any object is taken as it is.
         if (p == null)

@@ -10,7 +10,7 @@ namespace std
     // A list node.
     [StructLayout(LayoutKind.Sequential, Size = 40)]
     [NativeCppClass]
-    internal struct lr
+    internal struct _List_node
     {
     }
 
@@ -23,7 +23,7 @@ namespace std
 
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     [NativeCppClass]
-    internal struct ih
+    internal struct _List_iterator
     {
     }
 
@@ -60,7 +60,7 @@ namespace std
     }
 
     [NativeCppClass]
-    internal struct ls
+    internal struct _List_val
     {
     }
 

@@ -74,7 +74,7 @@ namespace CrtImplementationDetails
         }
     }
 
-    // A qp (the load-failure message) at 0.
+    // The handle of the load-failure message at 0.
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     [NativeCppClass]
     internal struct LanguageSupport
@@ -85,14 +85,14 @@ namespace CrtImplementationDetails
 // A GC handle of an EventSink.
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-internal struct qc
+internal struct EventSinkHandle
 {
 }
 
 // A GC handle of a string.
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-internal struct qp
+internal struct StringHandle
 {
 }
 
@@ -111,7 +111,7 @@ internal partial class Module1
     internal static CrtImplementationDetails.Progress DefaultDomainProgress;
     internal static CrtImplementationDetails.Progress PerAppDomainProgress;
 
-    internal unsafe static void SetStringHandle(qp* self, string value)
+    internal unsafe static void SetStringHandle(StringHandle* self, string value)
     {
         GCHandle handle = (GCHandle)(*(IntPtr*)self);
         handle.Target = value;
@@ -150,7 +150,7 @@ internal partial class Module1
         *(IntPtr*)self = (IntPtr)GCHandle.Alloc(null);
         try
         {
-            SetStringHandle((qp*)self, "The C++ module failed to load.\n");
+            SetStringHandle((StringHandle*)self, "The C++ module failed to load.\n");
             Interlocked.Increment(ref DomainCount);
             IsDefaultDomain = true;
             if (NeedsNativeInitialization())
@@ -162,7 +162,7 @@ internal partial class Module1
 
             if (__scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
             {
-                SetStringHandle((qp*)self, "The C++ module failed to load during native initialization.\n");
+                SetStringHandle((StringHandle*)self, "The C++ module failed to load during native initialization.\n");
                 NativeProgress = CrtImplementationDetails.Progress.Started;
                 __scrt_current_native_startup_state = __scrt_native_startup_state.initializing;
                 RunNativeInitializers();

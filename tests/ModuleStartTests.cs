@@ -61,7 +61,7 @@ public unsafe class ModuleStartTests
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static WeakReference SetAndReadSink(qc* handle)
+    private static WeakReference SetAndReadSink(EventSinkHandle* handle)
     {
         EventSink sink = new EventSink();
         Module1.SetEventSink(handle, sink);
@@ -73,8 +73,8 @@ public unsafe class ModuleStartTests
     public void SecurityWrapperImplFreesItsEventSinkHandle()
     {
         CCClient.EdmSecurityWrapper.Impl* impl = (CCClient.EdmSecurityWrapper.Impl*)Module1.@new(8);
-        Module1.AllocEventSinkHandle((qc*)impl);
-        WeakReference sink = SetAndReadSink((qc*)impl);
+        Module1.AllocEventSinkHandle((EventSinkHandle*)impl);
+        WeakReference sink = SetAndReadSink((EventSinkHandle*)impl);
         Module1.DestroySecurityWrapperImpl((std.qd*)&impl);
         GC.Collect();
         Assert.False(sink.IsAlive);

@@ -91,7 +91,7 @@ public unsafe class NativeHelperTests
         Assert.True(Module1.AllocateListNodes(null, 0) == null);
         Assert.True(Module1.AllocateChars(null, 0) == null);
         Assert.True(Module1.AllocateXmlNodes(null, 0) == null);
-        std.lr* nodes = Module1.AllocateListNodes(null, 103);
+        std._List_node* nodes = Module1.AllocateListNodes(null, 103);
         Assert.True(nodes != null);
         Module1.delete(nodes);
         Assert.Throws<OverflowException>(() => { Module1.AllocateListNodes(null, ulong.MaxValue / 40 + 1); });
@@ -135,21 +135,21 @@ public unsafe class NativeHelperTests
     public void SmartPointerGettersReturnThePointerOrRaiseEPointer()
     {
         IntPtr held = (IntPtr)0x40;
-        Assert.True(Module1.GetXmlDocument((kq*)&held) == (void*)held);
-        Assert.True(Module1.GetDocuments((oy*)&held) == (void*)held);
-        Assert.True(Module1.GetContentQuery((ps*)&held) == (void*)held);
-        Assert.True(Module1.GetFileLocations((pt*)&held) == (void*)held);
-        Assert.True(Module1.GetDomDocument((ov*)&held) == (void*)held);
-        Assert.True(Module1.GetDomNode((ou*)&held) == (void*)held);
-        Assert.Equal(E_POINTER, HResultOf(() => { IntPtr none = IntPtr.Zero; Module1.GetXmlDocument((kq*)&none); }));
-        Assert.Equal(E_POINTER, HResultOf(() => { IntPtr none = IntPtr.Zero; Module1.GetDocuments((oy*)&none); }));
-        Assert.Equal(E_POINTER, HResultOf(() => { IntPtr none = IntPtr.Zero; Module1.GetContentQuery((ps*)&none); }));
-        Assert.Equal(E_POINTER, HResultOf(() => { IntPtr none = IntPtr.Zero; Module1.GetFileLocations((pt*)&none); }));
-        Assert.Equal(E_POINTER, HResultOf(() => { IntPtr none = IntPtr.Zero; Module1.GetDomDocument((ov*)&none); }));
-        Assert.Equal(E_POINTER, HResultOf(() => { IntPtr none = IntPtr.Zero; Module1.GetDomNode((ou*)&none); }));
-        Module1.InitDomNodePtr((ou*)&held, null);
+        Assert.True(Module1.GetXmlDocument((MSXML2.IXMLDOMDocumentPtr*)&held) == (void*)held);
+        Assert.True(Module1.GetDocuments((DocumentsPtr*)&held) == (void*)held);
+        Assert.True(Module1.GetContentQuery((ContentQueryObjectPtr*)&held) == (void*)held);
+        Assert.True(Module1.GetFileLocations((FileLocationsPtr*)&held) == (void*)held);
+        Assert.True(Module1.GetDomDocument((IXMLDOMDocumentPtr*)&held) == (void*)held);
+        Assert.True(Module1.GetDomNode((IXMLDOMNodePtr*)&held) == (void*)held);
+        Assert.Equal(E_POINTER, HResultOf(() => { IntPtr none = IntPtr.Zero; Module1.GetXmlDocument((MSXML2.IXMLDOMDocumentPtr*)&none); }));
+        Assert.Equal(E_POINTER, HResultOf(() => { IntPtr none = IntPtr.Zero; Module1.GetDocuments((DocumentsPtr*)&none); }));
+        Assert.Equal(E_POINTER, HResultOf(() => { IntPtr none = IntPtr.Zero; Module1.GetContentQuery((ContentQueryObjectPtr*)&none); }));
+        Assert.Equal(E_POINTER, HResultOf(() => { IntPtr none = IntPtr.Zero; Module1.GetFileLocations((FileLocationsPtr*)&none); }));
+        Assert.Equal(E_POINTER, HResultOf(() => { IntPtr none = IntPtr.Zero; Module1.GetDomDocument((IXMLDOMDocumentPtr*)&none); }));
+        Assert.Equal(E_POINTER, HResultOf(() => { IntPtr none = IntPtr.Zero; Module1.GetDomNode((IXMLDOMNodePtr*)&none); }));
+        Module1.InitDomNodePtr((IXMLDOMNodePtr*)&held, null);
         Assert.Equal(IntPtr.Zero, held);
-        Module1.InitDomNodePtr((ou*)&held, (IDispatch*)0x80);
+        Module1.InitDomNodePtr((IXMLDOMNodePtr*)&held, (IDispatch*)0x80);
         Assert.Equal((IntPtr)0x80, held);
     }
 
