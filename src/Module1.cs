@@ -359,19 +359,14 @@ internal partial class Module1
 
     internal unsafe static int QueryInterfaceOrCreate(void* pv, _GUID* riid, void** ppv)
     {
-        int hr;
         // With no outer object, CreateInstance is called with a null IUnknown; otherwise the query
         // goes to CreateAggregatedInstance on pv.
         if (pv == null)
         {
-            hr = CreateInstance((IUnknown*)null, riid, (void**)ppv);
-        }
-        else
-        {
-            hr = CreateAggregatedInstance(pv, riid, (void**)ppv);
+            return CreateInstance(null, riid, ppv);
         }
 
-        return hr;
+        return CreateAggregatedInstance(pv, riid, ppv);
     }
 
     internal unsafe static int GetTypeInfoCountIl(ATL.il* self, uint* pctinfo)
@@ -475,8 +470,7 @@ internal partial class Module1
             // Turns a Win32 error into an HRESULT. Zero, and values that already have the high bit
             // set, pass through unchanged. Otherwise the low 16 bits go under facility WIN32, so
             // error 5 becomes 0x80070005.
-            uint error = (((int)lastError <= 0) ? lastError : (lastError & 0xFFFF | 0x80070000u));
-            hr = (int)error;
+            hr = (int)(((int)lastError <= 0) ? lastError : (lastError & 0xFFFF | 0x80070000u));
         }
 
         return hr;
@@ -507,7 +501,7 @@ internal partial class Module1
             }
         }
 
-        return (uint)(((byte*)nameStart - (byte*)lpszPathName) >> 1);
+        return (uint)(nameStart - lpszPathName);
     }
 
     internal unsafe static char* FindExtension(char* psz)
@@ -751,7 +745,7 @@ internal partial class Module1
 
     internal unsafe static void AllocateOjBuffer(ATL.oj* self, ulong nBytes)
     {
-        byte* buffer = (byte*)malloc(nBytes);
+        void* buffer = malloc(nBytes);
         if (buffer == null)
         {
             ThrowHResult(-2147024882);
@@ -983,7 +977,7 @@ internal partial class Module1
         {
             // A count above long.MaxValue would overflow when doubled to UTF-16 bytes, so it goes
             // to the bad array length error first.
-            if (_Count > 9223372036854775807L)
+            if (_Count > long.MaxValue)
             {
                 _Throw_bad_array_new_length();
             }
@@ -1038,7 +1032,7 @@ internal partial class Module1
             *(IntPtr*)self = IntPtr.Zero;
         }
 
-        *(IntPtr*)self = (IntPtr)(void*)data;
+        *(IntPtr*)self = (IntPtr)data;
         return self;
     }
 
@@ -1077,7 +1071,7 @@ internal partial class Module1
             }
         }
 
-        *(IntPtr*)self = (IntPtr)(void*)data;
+        *(IntPtr*)self = (IntPtr)data;
         if (data == null)
         {
             _com_issue_error(-2147024882);
@@ -1151,7 +1145,7 @@ internal partial class Module1
     {
         // The slot holds a GCHandle as an IntPtr. This handle is created by AllocEventSinkHandle
         // with a null target and has to be freed exactly once.
-        GCHandle handle = (GCHandle)(IntPtr)(*(IntPtr*)self);
+        GCHandle handle = (GCHandle)(*(IntPtr*)self);
         return (EventSink)handle.Target;
     }
 
@@ -1159,7 +1153,7 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static EventSinkHandle* SetEventSink(EventSinkHandle* self, EventSink t)
     {
-        GCHandle handle = (GCHandle)(IntPtr)(*(IntPtr*)self);
+        GCHandle handle = (GCHandle)(*(IntPtr*)self);
         handle.Target = t;
         return self;
     }
@@ -1168,7 +1162,7 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void FreeEventSinkHandle(EventSinkHandle* self)
     {
-        GCHandle handle = (GCHandle)(IntPtr)(*(IntPtr*)self);
+        GCHandle handle = (GCHandle)(*(IntPtr*)self);
         handle.Free();
         *(IntPtr*)self = IntPtr.Zero;
     }
@@ -1232,8 +1226,7 @@ internal partial class Module1
         // and any failure, including one thrown inside the invoked method, becomes E_FAIL.
         try
         {
-            Assembly assembly = null;
-            assembly = Assembly.Load("TransferUtility");
+            Assembly assembly = Assembly.Load("TransferUtility");
             Type type = assembly.GetType("TransferUtility.TransferStarter");
             object target = Activator.CreateInstance(type);
             // RunTransferCommand takes two arguments; here they are true and null.
